@@ -1,13 +1,13 @@
-using System.Data.Common;
-using TELTATRO.Common.Database;
 using TELTATRO.Common.Logging;
+using Dapper;
 using MySqlConnector;
 
 namespace TELTATRO.CreateAReport.Data;
 
 /// <summary>
 /// Outcome of one query run. On success Failure stays None, the enum's first value, and the other
-/// members carry the data. On failure only Failure, and for a refusal ModelMessage, are set.
+/// members carry the data. On failure there are no rows: Failure says why, and for a refusal
+/// ModelMessage gives the reason.
 /// </summary>
 public sealed class CarQueryResult
 {
@@ -25,90 +25,65 @@ public interface ICarQueryRunner
     Task<CarQueryResult> Run(string sql, int rowLimit, CancellationToken ct);
 }
 
-public sealed class CarQueryRunner : ICarQueryRunner
+public sealed partial class CarQueryRunner : ICarQueryRunner
 {
-    private readonly string connectionString;
-    private readonly IErrorLogger errorLogger;
-
-    public CarQueryRunner(string connectionString, IErrorLogger errorLogger)
-    {
-        this.connectionString = connectionString;
-        this.errorLogger = errorLogger;
-    }
-
     public async Task<CarQueryResult> Run(string sql, int rowLimit, CancellationToken ct)
     {
-        DbConnection connection;
+        await using var connection = new MySqlConnection(_readConnectionString);
         try
         {
-            connection = MySqlLocalDb.CreateConnection(connectionString, ensureSchema: false);
             await connection.OpenAsync(ct);
         }
-        catch (Exception ex) when (LogFailure(ex))
+        catch (Exception ex) when (!ct.IsCancellationRequested && LogFailure(ex))
         {
             return new CarQueryResult { Failure = CarRunFailure.DatabaseUnavailable };
         }
 
         // The statement is checked against the open connection before it runs. A refusal returns
-        // its ModelMessage and no rows.
-        using var reader = new PermittedReader(connection);
-        var allow = reader.Plan(sql);
-        if (allow.Outcome != PermittedOutcome.Permitted)
+        // its ModelMessage and no rows. The session first drops the sql_modes that would make the
+        // server read quotes and backslashes otherwise than CarDb does, and opens a transaction
+        // that RollBack ends.
+        var sqlMode = await connection.ExecuteScalarAsync<string>(
+            new CommandDefinition("SELECT @@SESSION.sql_mode", cancellationToken: ct));
+        await connection.ExecuteAsync(new CommandDefinition(
+            "SET SESSION sql_mode = @sqlMode; START TRANSACTION",
+            new { sqlMode = CarDb.WithoutQuotingSqlModes(sqlMode) },
+            cancellationToken: ct));
+        var refusal = CarDb.RejectIfUnsafe(sql);
+        if (refusal is not null)
         {
             return new CarQueryResult
             {
                 Failure = CarRunFailure.QueryRefused,
-                ModelMessage = allow.ModelMessage,
+                ModelMessage = refusal,
             };
         }
 
         try
         {
-            using var sqlCommand = sql.ToDbCommand(connection);
-            sqlCommand.CommandTimeout = CarQueryAllowlist.CommandTimeoutSeconds;
-            var rows = new List<IReadOnlyDictionary<string, object?>>();
-            string[] columns;
-            using (var data = await sqlCommand.ExecuteReaderAsync(ct))
-            {
-                columns = new string[data.FieldCount];
-                for (var i = 0; i < data.FieldCount; i++)
-                {
-                    columns[i] = data.GetName(i);
-                }
-
-                while (await data.ReadAsync(ct))
-                {
-                    // Ordinal keys keep names that differ only by case apart. A repeated column
-                    // name collapses into one key, and the later column's value wins.
-                    var row = new Dictionary<string, object?>(columns.Length, StringComparer.Ordinal);
-                    for (var i = 0; i < columns.Length; i++)
-                    {
-                        row[columns[i]] = CarValues.FromDb(await data.GetFieldValueAsync<object>(i, ct));
-                    }
-
-                    rows.Add(row);
-                }
-            }
-
-            return new CarQueryResult
-            {
-                Columns = columns,
-                Rows = rows,
-                Truncated = CarRunSupport.Truncate(rows, rowLimit),
-                DataReadAtUtc = DateTime.UtcNow,
-            };
+            using var runLimit = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            return await Read(connection, sql, rowLimit, runLimit);
         }
-        catch (MySqlException ex) when (ex.ErrorCode == MySqlErrorCode.QueryExecutionTimeout)
+        catch (MySqlException ex) when (IsTimeout(ex))
         {
-            ((IEventLogger)errorLogger).AddToErrorLog(ex,
+            ((IEventLogger)_errorLogger).AddToErrorLog(ex,
                 "A Create-A-Report query reached the CARQueryMaxTime timeout.",
                 "Check the CARQueryMaxTime setting and whether the query scans a very large table.",
                 Guid.NewGuid().ToString("N"));
             return new CarQueryResult { Failure = CarRunFailure.TimedOut };
         }
-        catch (Exception ex) when (LogFailure(ex))
+        catch (OperationCanceledException ex) when (!ct.IsCancellationRequested)
+        {
+            // Read's own deadline ended the run, not the caller.
+            return FailedAndLogged(CarRunFailure.TimedOut, ex);
+        }
+        catch (Exception ex) when (!ct.IsCancellationRequested && LogFailure(ex))
         {
             return new CarQueryResult { Failure = CarRunFailure.QueryFailed };
+        }
+        finally
+        {
+            await RollBack(connection);
         }
     }
 
@@ -117,7 +92,7 @@ public sealed class CarQueryRunner : ICarQueryRunner
     /// </summary>
     private bool LogFailure(Exception ex)
     {
-        ((IEventLogger)errorLogger).AddToErrorLog(ex,
+        ((IEventLogger)_errorLogger).AddToErrorLog(ex,
             "A Create-A-Report query could not be run.",
             "Check that the database is reachable and the CreateAReportRead connection is configured.",
             Guid.NewGuid().ToString("N"));

@@ -1,38 +1,64 @@
 namespace TELTATRO.CreateAReport.Data;
 
 /// <summary>
-/// Lists, shows and removes saved reports on behalf of a caller, gating each one through the single
-/// visibility rule, so a report the caller may not see reads as not there.
+/// The rules in front of a saved report for a signed-in caller: what they may
+/// see, and what they may remove.
 /// </summary>
-public sealed class CarSavedReportGate
+internal sealed class CarSavedReportGate
 {
-    private readonly ICarSavedReportStore _store;
+    private readonly ICarSavedReportStore store;
 
-    public CarSavedReportGate(ICarSavedReportStore store) => _store = store;
+    public CarSavedReportGate(ICarSavedReportStore store)
+    {
+        this.store = store;
+    }
+
+    /// <summary>Every report this caller may see, mine and company-wide, newest first.</summary>
+    public Task<List<CarSavedReport>> ListVisibleTo(CarReportCaller caller, CancellationToken ct)
+    {
+        return store.ListCandidatesFor(
+            CarSavedReportOwner.Normalize(caller.UserName) ?? caller.UserName, ct);
+    }
 
     /// <summary>
-    /// The store's pre-filter is coarse. Every returned row is checked again here before it is
-    /// listed.
+    /// The report, if this caller may see it: their own or a company-wide one.
+    /// A report of someone else's that is not company-wide is the same
+    /// "no such report" as a report that is not there.
     /// </summary>
-    public async Task<List<CarSavedReport>> ListVisibleTo(CarReportCaller caller, CancellationToken ct)
-        => (await _store.ListCandidatesFor(caller.UserName, ct)).Where(report => CarSavedReportAccess.IsVisibleTo(report, caller)).ToList();
-
     public async Task<CarSavedReport?> GetVisibleTo(int id, CarReportCaller caller, CancellationToken ct)
     {
-        var report = await _store.Get(id, ct);
-        return report != null && CarSavedReportAccess.IsVisibleTo(report, caller) ? report : null;
+        var report = await store.Get(id, ct);
+        if (report is null)
+        {
+            return null;
+        }
+
+        // A hidden report returns null, the same as a missing one, so a caller cannot probe which
+        // ids exist.
+        return IsMine(report, caller) || report.IsCompanyWide ? report : null;
     }
 
+    /// <summary>
+    /// Your own saved report, or anyone's, if you are an admin. A delete that
+    /// removes nothing is "no such report".
+    /// </summary>
     public async Task<CarDeleteOutcome> Delete(int id, CarReportCaller caller, CancellationToken ct)
     {
-        // Going through visibility first means a report the caller may not see answers NotThere
-        // rather than Refused, so its existence is not revealed.
-        var report = await GetVisibleTo(id, caller, ct);
+        var report = await store.Get(id, ct);
         if (report is null)
+        {
             return CarDeleteOutcome.NotThere;
-        if (!CarSavedReportAccess.MayDelete(report, caller))
-            return CarDeleteOutcome.Refused;
-        // Zero rows deleted means the report went between the read above and this delete.
-        return await _store.Delete(id, ct) == 0 ? CarDeleteOutcome.NotThere : CarDeleteOutcome.Removed;
+        }
+
+        // Refused is only given for a report that exists. If the row vanishes between Get and
+        // Delete, zero rows are affected and the answer is NotThere.
+        return !CarSavedReportAccess.MayDelete(report, caller)
+            ? CarDeleteOutcome.Refused
+            : await store.Delete(id, ct) == 1
+                ? CarDeleteOutcome.Deleted
+                : CarDeleteOutcome.NotThere;
     }
+
+    private static bool IsMine(CarSavedReport report, CarReportCaller caller) =>
+        CarSavedReportAccess.IsMine(report, caller);
 }

@@ -4,20 +4,12 @@ namespace TELTATRO.CreateAReport.Data;
 /// Tidies the owner and display names a saved report is kept under.
 /// </summary>
 /// <remarks>
-/// Only whitespace is trimmed, never case.
+/// Display and report names are only trimmed of whitespace, never changed in case.
 /// </remarks>
-public static class CarSavedReportOwner
+public static partial class CarSavedReportOwner
 {
     public const int MaxUserNameLength = 256;
     public const int MaxNameLength = 200;
-
-    /// <summary>The owner to save under, or null when there is none.</summary>
-    public static string? Normalize(string? userName)
-    {
-        var trimmed = userName?.Trim();
-        // A null or whitespace-only name becomes null.
-        return string.IsNullOrEmpty(trimmed) ? null : Clip(trimmed, MaxUserNameLength);
-    }
 
     /// <summary>The account's display name, or null when there is none.</summary>
     public static string? NormalizeDisplayName(string? displayName)

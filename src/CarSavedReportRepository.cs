@@ -6,7 +6,7 @@ using MySqlConnector;
 /// <summary>
 /// Reads and writes saved reports: Dapper over a fresh MySqlConnector connection per call.
 /// </summary>
-public sealed class CarSavedReportRepository : ICarSavedReportStore
+public sealed partial class CarSavedReportRepository : ICarSavedReportStore
 {
     /// <summary>
     /// One connection string serves every read and write in this class.
@@ -14,30 +14,6 @@ public sealed class CarSavedReportRepository : ICarSavedReportStore
     private readonly string _writeConnectionString;
 
     public CarSavedReportRepository(string writeConnectionString) => _writeConnectionString = writeConnectionString;
-
-    public async Task<List<CarSavedReport>> ListCandidatesFor(string userName, CancellationToken ct)
-    {
-        // The caller's name is matched case-insensitively in SQL.
-        await using var conn = await Open(ct);
-        // The gate re-checks every row.
-        var rows = await conn.QueryAsync<CarSavedReport>(new CommandDefinition(
-            "SELECT ID, UserName, Name, QuerySql, IsCompanyWide, SavedByName, CreatedDate, LastRunDate "
-            + "FROM CAR_SavedReport WHERE (LOWER(UserName) = LOWER(@userName) OR IsCompanyWide = 1) "
-            + "ORDER BY CreatedDate DESC, ID DESC",
-            new { userName },
-            cancellationToken: ct));
-        return rows.ToList();
-    }
-
-    public async Task<CarSavedReport?> Get(int id, CancellationToken ct)
-    {
-        await using var conn = await Open(ct);
-        // Null when no row has this ID.
-        return await conn.QuerySingleOrDefaultAsync<CarSavedReport>(new CommandDefinition(
-            "SELECT ID, UserName, Name, CARReportDataJson, QuerySql, IsCompanyWide, SavedByName, CreatedDate, LastRunDate FROM CAR_SavedReport WHERE ID = @id",
-            new { id },
-            cancellationToken: ct));
-    }
 
     public async Task<CarSavedReport> Add(CarSavedReport report, CancellationToken ct)
     {
@@ -66,23 +42,6 @@ public sealed class CarSavedReportRepository : ICarSavedReportStore
         // The ID comes from the same command as the insert, so it belongs to this row.
         saved.ID = id;
         return saved;
-    }
-
-    public async Task<int> Delete(int id, CancellationToken ct)
-    {
-        await using var conn = await Open(ct);
-        // Returns the number of rows removed. Zero means no report had this ID.
-        return await conn.ExecuteAsync(new CommandDefinition("DELETE FROM CAR_SavedReport WHERE ID = @id", new { id }, cancellationToken: ct));
-    }
-
-    public async Task SetLastRunDate(int id, DateTime lastRunDateUtc, CancellationToken ct)
-    {
-        await using var conn = await Open(ct);
-        // An ID with no row changes nothing, and nothing reports it.
-        await conn.ExecuteAsync(new CommandDefinition(
-            "UPDATE CAR_SavedReport SET LastRunDate = @lastRunDateUtc WHERE ID = @id",
-            new { id, lastRunDateUtc },
-            cancellationToken: ct));
     }
 
     /// <summary>

@@ -3,23 +3,6 @@ using MySqlConnector;
 
 namespace TELTATRO.CreateAReport.Data;
 
-/// <summary>
-/// A saved report, as stored. Who gets to see or remove it is the access rules'
-/// question, not the store's.
-/// </summary>
-public sealed class CarSavedReport
-{
-    public int ID { get; set; }
-    public string UserName { get; set; } = "";
-    public string? SavedByName { get; set; }
-    public string Name { get; set; } = "";
-    public DateTime CreatedDate { get; set; }
-    public string CARReportDataJson { get; set; } = "";
-    public string? QuerySql { get; set; }
-    public DateTime? LastRunDate { get; set; }
-    public bool IsCompanyWide { get; set; }
-}
-
 public interface ICarSavedReportStore
 {
     // Everything this user could possibly see: their own reports and the
@@ -39,15 +22,8 @@ public interface ICarSavedReportStore
 /// <summary>
 /// Opens a new connection per call, disposed when that call ends.
 /// </summary>
-public sealed class CarSavedReportRepository : ICarSavedReportStore
+public sealed partial class CarSavedReportRepository : ICarSavedReportStore
 {
-    private readonly string connectionString;
-
-    public CarSavedReportRepository(string connectionString)
-    {
-        this.connectionString = connectionString;
-    }
-
     public async Task<List<CarSavedReport>> ListCandidatesFor(string userName, CancellationToken ct)
     {
         await using var connection = await Open(ct);
@@ -69,24 +45,6 @@ ORDER BY CreatedDate DESC, ID DESC";
         QuerySingle(
             "SELECT ID, UserName, SavedByName, Name, CreatedDate, CARReportDataJson, QuerySql, LastRunDate, IsCompanyWide FROM CAR_SavedReport WHERE ID = @id",
             new { id }, ct);
-
-    public async Task<CarSavedReport> Add(CarSavedReport report, CancellationToken ct)
-    {
-        await using var connection = await Open(ct);
-        const string sql = @"
-INSERT INTO CAR_SavedReport
-    (UserName, SavedByName, Name, CreatedDate, CARReportDataJson, QuerySql, LastRunDate, IsCompanyWide)
-VALUES
-    (@UserName, @SavedByName, @Name, @CreatedDate, @CARReportDataJson, @QuerySql, @LastRunDate, @IsCompanyWide);
-SELECT LAST_INSERT_ID();";
-        // The INSERT and SELECT LAST_INSERT_ID() run as one batch on one connection. MySQL keeps
-        // that id per connection, so it is this insert's.
-        var id = await connection.ExecuteScalarAsync<int>(
-            new CommandDefinition(sql, report, cancellationToken: ct));
-
-        // Re-read on a fresh connection so the result holds the row as stored.
-        return (await Get(id, ct))!;
-    }
 
     public async Task<int> Delete(int id, CancellationToken ct)
     {
@@ -114,12 +72,5 @@ WHERE ID = @id";
         // Null when no row matches. Dapper throws if more than one row comes back.
         return await connection.QuerySingleOrDefaultAsync<CarSavedReport>(
             new CommandDefinition(sql, parameters, cancellationToken: ct));
-    }
-
-    private async Task<MySqlConnection> Open(CancellationToken ct)
-    {
-        var connection = new MySqlConnection(connectionString);
-        await connection.OpenAsync(ct);
-        return connection;
     }
 }
