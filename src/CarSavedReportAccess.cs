@@ -11,8 +11,8 @@ public static partial class CarSavedReportAccess
 {
     /// <summary>
     /// The pre-filter a lookup over candidate reports is read with, for a caller: by their own name,
-    /// case-insensitively, or a whole-company report. <see cref="IsVisibleTo"/> remains the authority
-    /// and reads every candidate again.
+    /// case-insensitively, or a whole-company report: the rule <see cref="IsVisibleTo"/> states for one
+    /// report.
     /// </summary>
     internal const string CandidatesSql = "(LOWER(UserName) = LOWER(@userName) OR IsCompanyWide = 1)";
 
