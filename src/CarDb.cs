@@ -115,6 +115,10 @@ internal static class CarDb
                 break;
             }
         }
+        // After WITH and its common table expressions the statement itself must be a SELECT:
+        // "WITH a AS (SELECT 1) DELETE FROM t" is refused.
+        if (startsWithReadKeyword && trimmed.StartsWith("WITH", StringComparison.OrdinalIgnoreCase))
+            startsWithReadKeyword = Regex.IsMatch(AfterCommonTableExpressions(trimmed), @"^[\s(]*SELECT\b", RegexOptions.IgnoreCase);
         if (!startsWithReadKeyword)
             return "only read-only queries are allowed (SELECT/SHOW/DESCRIBE/EXPLAIN/WITH)";
 
@@ -127,6 +131,26 @@ internal static class CarDb
             return "INTO OUTFILE/DUMPFILE is not allowed";
 
         return null;
+    }
+
+    /// <summary>
+    /// What follows the common table expressions of a scrubbed WITH query: the text after the first
+    /// closing parenthesis at the outer level that neither another definition (",") nor a body
+    /// ("AS") follows. Empty when there is none.
+    /// </summary>
+    private static string AfterCommonTableExpressions(string scrubbed)
+    {
+        var depth = 0;
+        for (var index = 0; index < scrubbed.Length; index++)
+        {
+            if (scrubbed[index] == '(') depth++;
+            else if (scrubbed[index] == ')' && --depth == 0)
+            {
+                var rest = scrubbed[(index + 1)..].TrimStart();
+                if (!rest.StartsWith(',') && !Regex.IsMatch(rest, @"^AS\b", RegexOptions.IgnoreCase)) return rest;
+            }
+        }
+        return "";
     }
 
     /// <summary>

@@ -72,6 +72,7 @@ public class JobTests
 
     [Theory]
     [InlineData("DELETE FROM CAR_SavedReport", """{"rows":[]}""", CarRunFailure.QueryRefused)]
+    [InlineData("WITH a AS (SELECT 1 AS n) DELETE FROM CAR_SavedReport", """{"rows":[]}""", CarRunFailure.QueryRefused)]
     [InlineData("SELECT seq AS n FROM seq_1_to_3", "{not json", CarRunFailure.QueryFailed)]
     [InlineData("SELECT seq AS n FROM seq_1_to_3", """{"columns":[{"field":"gone"}]}""", CarRunFailure.ColumnsChanged)]
     [InlineData("SELECT nope FROM seq_1_to_3", """{"rows":[]}""", CarRunFailure.QueryFailed)]
