@@ -1,4 +1,3 @@
-using TELTATRO.Common.Logging;
 using Dapper;
 using MySqlConnector;
 
@@ -66,7 +65,7 @@ public sealed partial class CarQueryRunner : ICarQueryRunner
         }
         catch (MySqlException ex) when (IsTimeout(ex))
         {
-            ((IEventLogger)_errorLogger).AddToErrorLog(ex,
+            _errorLogger.AddToErrorLog(ex,
                 "A Create-A-Report query reached the CARQueryMaxTime timeout.",
                 "Check the CARQueryMaxTime setting and whether the query scans a very large table.",
                 Guid.NewGuid().ToString("N"));
@@ -92,7 +91,7 @@ public sealed partial class CarQueryRunner : ICarQueryRunner
     /// </summary>
     private bool LogFailure(Exception ex)
     {
-        ((IEventLogger)_errorLogger).AddToErrorLog(ex,
+        _errorLogger.AddToErrorLog(ex,
             "A Create-A-Report query could not be run.",
             "Check that the database is reachable and the CreateAReportRead connection is configured.",
             Guid.NewGuid().ToString("N"));

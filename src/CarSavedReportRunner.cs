@@ -125,7 +125,7 @@ internal sealed class CarSavedReportRunner
     // The stored row is the reason these failures happen, so they are logged.
     private CarRunResult FailedAndLogged(CarSavedReport report, CarRunFailure failure, string reason)
     {
-        ((IEventLogger)errorLogger).AddToErrorLog(
+        errorLogger.AddToErrorLog(
             $"Create-A-Report saved report {report.ID} could not be run ({failure}): {reason}.",
             "Check the saved report's row in CAR_SavedReport; a refused stored query means the row was changed by something other than the application.",
             Guid.NewGuid().ToString("N"));

@@ -76,7 +76,7 @@ internal sealed class CarSavedReportService : ICarSavedReports
             if (caller is null || owner is null)
             {
                 // No caller, or one without a usable name: treated as nobody signed in.
-                ((IEventLogger)errorLogger).AddToErrorLog(
+                errorLogger.AddToErrorLog(
                     $"Create-A-Report saved reports: {call} was asked with nobody signed in.",
                     "Check that the page is behind the sign-in and that the caller source reads the signed-in user.",
                     Guid.NewGuid().ToString("N"));
@@ -88,7 +88,7 @@ internal sealed class CarSavedReportService : ICarSavedReports
         }
         catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
         {
-            ((IEventLogger)errorLogger).AddToErrorLog(ex,
+            errorLogger.AddToErrorLog(ex,
                 $"Create-A-Report saved reports: {call} failed.",
                 "Check the CreateAReportWrite connection and that the database can be reached, and that the caller source can read the signed-in user.",
                 Guid.NewGuid().ToString("N"));

@@ -150,7 +150,7 @@ public static class CarSavedReportsRegistration
             // One log entry per missing key, so two missing strings give two entries.
             foreach (var key in keys)
             {
-                ((IEventLogger)errorLogger).AddToErrorLog(
+                errorLogger.AddToErrorLog(
                     $"Create-A-Report saved reports are unavailable: the setting {key} is missing.",
                     $"Add {key} to this host's settings (a database login limited as the package README describes).",
                     Guid.NewGuid().ToString("N"));

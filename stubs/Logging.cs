@@ -1,17 +1,12 @@
 // Stand-in for the maker's logging library TELTATRO.Common.Logging, which cannot be had here:
-// the two interfaces with only the members this project calls, and a logger that writes each
-// entry to standard error.
+// the interface with only the members this project calls, and a logger that writes each entry to
+// standard error.
 namespace TELTATRO.Common.Logging;
 
-public interface IEventLogger
+public interface IErrorLogger
 {
     void AddToErrorLog(Exception ex, string message, string whatToCheck, string id);
     void AddToErrorLog(string message, string whatToCheck, string id);
-}
-
-/// <summary>Every error logger is an event logger, so a cast from one to the other holds.</summary>
-public interface IErrorLogger : IEventLogger
-{
 }
 
 public sealed class StandardErrorLogger : IErrorLogger
