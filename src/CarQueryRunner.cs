@@ -12,7 +12,7 @@ public sealed partial class CarQueryRunner : ICarQueryRunner
     /// </summary>
     private const int CommandTimeoutSeconds = 30;
     /// <summary>MySQL server error "Query execution was interrupted, maximum statement execution time exceeded" — MariaDB/MySQL servers use this for long-running SELECT statements.</summary>
-    private const int ServerQueryTimeoutErrorCode = 3024;
+    private const MySqlErrorCode ServerQueryTimeoutErrorCode = MySqlErrorCode.QueryTimeout;
 
     private readonly string _readConnectionString;
     private readonly IErrorLogger _errorLogger;
@@ -97,7 +97,7 @@ public sealed partial class CarQueryRunner : ICarQueryRunner
     /// A client-side command timeout and the server's statement-time limit both count as a timeout.
     /// </summary>
     private static bool IsTimeout(MySqlException ex)
-        => ex.ErrorCode == MySqlErrorCode.CommandTimeoutExpired || (int)ex.ErrorCode == ServerQueryTimeoutErrorCode;
+        => ex.ErrorCode == MySqlErrorCode.CommandTimeoutExpired || ex.ErrorCode == ServerQueryTimeoutErrorCode;
 
     /// <summary>
     /// No rows come back. DataReadAtUtc holds the time of the failure.
