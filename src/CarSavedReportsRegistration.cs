@@ -22,7 +22,7 @@ public static class CarSavedReportsRegistration
     public const string ReadConnectionKey = "ConnectionStrings:CreateAReportRead";
     public const string WriteConnectionKey = "ConnectionStrings:CreateAReportWrite";
     public const string RowLimitKey = "CreateAReport:RowLimit";
-    public const int DefaultRowLimit = 5000;
+    public const int DefaultRowLimit = CreateAReportDataOptions.DefaultRowLimit;
 
     public static IServiceCollection AddCarSavedReports(
         this IServiceCollection services, IConfiguration configuration)
