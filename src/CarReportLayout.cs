@@ -35,8 +35,8 @@ public static class CarReportLayout
             }
 
         // Single fields are named by top-level keys ending in "Field".
-        foreach (var (key, one) in root)
-            if (key.EndsWith("Field", StringComparison.Ordinal) && one is JsonValue value && value.TryGetValue<string>(out var field))
+        foreach (var (key, node) in root)
+            if (key.EndsWith("Field", StringComparison.Ordinal) && node is JsonValue value && value.TryGetValue<string>(out var field))
                 note(field);
 
         return missing;
