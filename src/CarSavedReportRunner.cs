@@ -88,11 +88,11 @@ internal sealed class CarSavedReportRunner
     // rows were saved in it.
     private CarRunResult SavedRows(CarSavedReport report)
     {
-        var rows = 0;
+        var rowCount = 0;
         // A missing "rows" member, a non-array value or unparseable JSON all give a count of 0.
-        if (ParseLayout(report.CARReportDataJson)?["rows"] is JsonArray raw)
+        if (ParseLayout(report.CARReportDataJson)?["rows"] is JsonArray savedRows)
         {
-            rows = raw.Count;
+            rowCount = savedRows.Count;
         }
 
         return new CarRunResult
@@ -100,7 +100,7 @@ internal sealed class CarSavedReportRunner
             Report = new CarFilledReport
             {
                 ReportJson = report.CARReportDataJson,
-                RowCount = rows,
+                RowCount = rowCount,
                 Truncated = false,
                 RowLimit = rowLimit,
                 DataReadAtUtc = report.CreatedDate,
