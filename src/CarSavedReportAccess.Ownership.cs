@@ -32,8 +32,8 @@ public static partial class CarSavedReportAccess
     public static bool IsMine(CarSavedReport report, CarReportCaller caller)
     {
         var owner = CarSavedReportOwner.Normalize(report.UserName);
-        var someone = CarSavedReportOwner.Normalize(caller.UserName);
+        var callerName = CarSavedReportOwner.Normalize(caller.UserName);
         // A report whose UserName is null or empty belongs to nobody. Only an admin can remove it.
-        return owner is not null && someone is not null && owner == someone;
+        return owner is not null && callerName is not null && owner == callerName;
     }
 }
